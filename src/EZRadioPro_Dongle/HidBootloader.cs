@@ -440,9 +440,7 @@ namespace EZRadioPro_Dongle
                 }
                 else if(formBootload.Result == BootloadStatus.NotInBootloadMode)
                 {
-                    // The message is built with no space between the serial and the following
-                    // text.
-                    MessageBox.Show(serial + "is not in bootload mode", "Firmware Update Failed");
+                    MessageBox.Show(serial + " is not in bootload mode", "Firmware Update Failed");
                 }
                 else if(formBootload.Result != BootloadStatus.Success)
                 {
