@@ -18,11 +18,11 @@ namespace Tests
     public const UInt16 BOOTLOADER_VERSION = 0x0100;
     public const UInt16 APPLICATION_VERSION = 0x0102;
 
-    // A dongle in application mode that runs the UART demo at that version
-    public static void Plug(String serial, UInt16 applicationVersion = APPLICATION_VERSION)
+    // A dongle in application mode that runs the UART demo at APPLICATION_VERSION
+    public static void Plug(String serial)
     {
       Environment.SetEnvironmentVariable("SLABHID_DEVICES", String.Format("{0:X}:{1:X}:{2}:2:{3:X}:{4:X}",
-                                         VID, PID, serial, applicationVersion, BOOTLOADER_VERSION));
+                                         VID, PID, serial, APPLICATION_VERSION, BOOTLOADER_VERSION));
     }
 
     // An Intel hex data record of those bytes at that address

@@ -27,9 +27,9 @@ namespace Tests
       app.Close();
     }
 
-    private static HidBootloader Bootloader(UInt16 applicationVersion = Dongle.APPLICATION_VERSION)
+    private static HidBootloader Bootloader()
     {
-      return new HidBootloader(Dongle.BOOTLOADER_VERSION, HidApplication.APP_UART_DEMO, applicationVersion);
+      return new HidBootloader(Dongle.BOOTLOADER_VERSION, HidApplication.APP_UART_DEMO, Dongle.APPLICATION_VERSION);
     }
 
     [Fact]
