@@ -11,10 +11,11 @@ namespace Tests
     private static readonly Byte[] PAGE_0_DATA = { 0x02, 0x01, 0x00, 0x75, 0x81 };
     private static readonly Byte[] PAGE_123_DATA = { 0xAA, 0x55, 0x12 };
 
-    // A hex file with records on page 0 and on page 123, which holds the validation signature
+    // A hex file that starts with an extended linear address record, as toolchains emit it, then has
+    // records on page 0 and on page 123, which holds the validation signature
     private static String GoodHexFile()
     {
-      return Dongle.HexFile(Dongle.HexRecord(0x0000, PAGE_0_DATA), Dongle.HexRecord(0xF600, PAGE_123_DATA));
+      return Dongle.HexFile(":020000040000FA", Dongle.HexRecord(0x0002, PAGE_0_DATA), Dongle.HexRecord(0xF600, PAGE_123_DATA));
     }
 
     // A fresh dongle set into bootload mode, as PrepareConnect leaves it
@@ -49,8 +50,9 @@ namespace Tests
 
       Byte[] flash = File.ReadAllBytes(flashFileName);
       Assert.Equal(0x10000, flash.Length);
-      Assert.Equal(PAGE_0_DATA, new ArraySegment<Byte>(flash, 0x0000, PAGE_0_DATA.Length));
-      Assert.Equal(0xFF, flash[PAGE_0_DATA.Length]);
+      Assert.Equal(new Byte[] { 0xFF, 0xFF }, new ArraySegment<Byte>(flash, 0x0000, 2));
+      Assert.Equal(PAGE_0_DATA, new ArraySegment<Byte>(flash, 0x0002, PAGE_0_DATA.Length));
+      Assert.Equal(0xFF, flash[0x0002 + PAGE_0_DATA.Length]);
       Assert.Equal(PAGE_123_DATA, new ArraySegment<Byte>(flash, 0xF600, PAGE_123_DATA.Length));
       Assert.Equal(new Byte[] { 0xC2, 0x3D }, new ArraySegment<Byte>(flash, 0xF7FC, 2));
     }

@@ -137,6 +137,7 @@ namespace EZRadioPro_Dongle
                                     FormWait formBLWait = new FormWait(vid, pid, serial, true, HID_ENUMERATE_TIMEOUT, 100);
                                     formBLWait.Text = "Enumerating Bootloader...";
                                     waitResult = formBLWait.ShowDialog();
+                                    formBLWait.Dispose();
 
                                     if(waitResult == DialogResult.OK)
                                     {
@@ -147,6 +148,7 @@ namespace EZRadioPro_Dongle
                                             FormWait formAppWait = new FormWait(vid, pid, serial, false, HID_ENUMERATE_TIMEOUT, 100);
                                             formAppWait.Text = "Enumerating Application...";
                                             waitResult = formAppWait.ShowDialog();
+                                            formAppWait.Dispose();
 
                                             if(waitResult == DialogResult.OK)
                                             {
@@ -448,6 +450,8 @@ namespace EZRadioPro_Dongle
                 }
             }
 
+            formBootload.Dispose();
+
             return status;
         }
 
@@ -548,9 +552,7 @@ namespace EZRadioPro_Dongle
                                 // extract fields
                                 byte byteCount = Convert.ToByte(line.Substring(1, 2), 16);
                                 ushort address = Convert.ToUInt16(line.Substring(3, 4), 16);
-                                // Only the count, address and data fields are used. The record
-                                // type at offset 7 is not read, so every record's bytes are copied
-                                // to the address given.
+                                byte recordType = Convert.ToByte(line.Substring(7, 2), 16);
                                 byte[] data = GetBytes(line.Substring(9, byteCount*2));
                                 byte crc = Convert.ToByte(line.Substring(9+(byteCount*2), 2), 16);
 
@@ -572,8 +574,9 @@ namespace EZRadioPro_Dongle
                                     break;
                                 }
 
-                                // copy record to memory image
-                                for(ushort i=0; i<byteCount; i++)
+                                // copy data records to memory image; end of file, address and
+                                // start records hold no image bytes
+                                for(ushort i=0; recordType == 0x00 && i<byteCount; i++)
                                 {
                                     // Addresses run from 0 to 0xFFFF. address+i is computed as
                                     // int, so a record that runs past 0xFFFF indexes past the 64

@@ -154,7 +154,7 @@ namespace Uart_Demo
 
       if (IsOpened() == 1)
       {
-        bufferLength = GetInputReportBufferLength();
+        bufferLength = GetOutputReportBufferLength();
         outputBuffer = new Byte[bufferLength];
         UInt32 sent = 0;
         // An empty array skips the loop and returns fail.
