@@ -619,37 +619,34 @@ namespace EZRadioPro_Dongle
         protected BootloadStatus SetFlashKeyCodes(bool enable)
         {
             BootloadStatus status = BootloadStatus.Fail;
-            // The array named inputReport holds the outgoing report and is sized to the output
-            // report length. outputReport receives the device's reply. The same swap appears in
-            // the other request methods.
-            byte[] inputReport = new byte[m_hidApp.GetOutputReportBufferLength()];
-            byte[] outputReport = new byte[m_hidApp.GetInputReportBufferLength()];
+            byte[] outputReport = new byte[m_hidApp.GetOutputReportBufferLength()];
+            byte[] inputReport = new byte[m_hidApp.GetInputReportBufferLength()];
             uint bytesRead = 0;
 
-            inputReport[0] = ID_BL;
-            inputReport[1] = 3;
-            inputReport[2] = BL_SetFlashKeyCodes;
+            outputReport[0] = ID_BL;
+            outputReport[1] = 3;
+            outputReport[2] = BL_SetFlashKeyCodes;
             if(enable)
             {
                 // enable flash writes
-                inputReport[3] = 0xA5;
-                inputReport[4] = 0xF1;
+                outputReport[3] = 0xA5;
+                outputReport[4] = 0xF1;
             }
             else
             {
                 // disable flash writes
-                inputReport[3] = 0x00;
-                inputReport[4] = 0x00;
+                outputReport[3] = 0x00;
+                outputReport[4] = 0x00;
             }
 
-            if(m_hidApp.SetOutputReport_Interrupt(inputReport, (uint)inputReport.Length) == 0 && 
-                m_hidApp.GetInputReport_Interrupt(outputReport, (uint)outputReport.Length, 1, ref bytesRead) == 0 &&
-                outputReport[0] == ID_BLR && outputReport[1] == 2 && outputReport[2] == BLR_SetFlashKeyCodes)
+            if(m_hidApp.SetOutputReport_Interrupt(outputReport, (uint)outputReport.Length) == 0 && 
+                m_hidApp.GetInputReport_Interrupt(inputReport, (uint)inputReport.Length, 1, ref bytesRead) == 0 &&
+                inputReport[0] == ID_BLR && inputReport[1] == 2 && inputReport[2] == BLR_SetFlashKeyCodes)
             {
                 // The device's status byte is cast directly to BootloadStatus. The response codes
                 // 0x00, 0x01, 0x80 and 0x81 match Success, Fail, InvalidAddress and
                 // FlashProtected.
-                status = (BootloadStatus)outputReport[3];
+                status = (BootloadStatus)inputReport[3];
             }
 
             return status;
@@ -659,24 +656,24 @@ namespace EZRadioPro_Dongle
         protected BootloadStatus ErasePage(ushort address)
         {
             BootloadStatus status = BootloadStatus.Fail;
-            byte[] inputReport = new byte[m_hidApp.GetOutputReportBufferLength()];
-            byte[] outputReport = new byte[m_hidApp.GetInputReportBufferLength()];
+            byte[] outputReport = new byte[m_hidApp.GetOutputReportBufferLength()];
+            byte[] inputReport = new byte[m_hidApp.GetInputReportBufferLength()];
             uint bytesRead = 0;
 
             // setup request packet
-            inputReport[0] = ID_BL;
-            inputReport[1] = 3;
-            inputReport[2] = BL_MCUErasePage;
+            outputReport[0] = ID_BL;
+            outputReport[1] = 3;
+            outputReport[2] = BL_MCUErasePage;
             // Addresses are sent low byte first, followed by the high byte.
-            inputReport[3] = (byte)(address & 0xFF);
-            inputReport[4] = (byte)(address >> 8);
+            outputReport[3] = (byte)(address & 0xFF);
+            outputReport[4] = (byte)(address >> 8);
 
-            if(m_hidApp.SetOutputReport_Interrupt(inputReport, (uint)inputReport.Length) == 0 &&
-                m_hidApp.GetInputReport_Interrupt(outputReport, (uint)outputReport.Length, 1, ref bytesRead) == 0 &&
-                outputReport[0] == ID_BLR && outputReport[1] == 2 && outputReport[2] == BLR_MCUErasePage)
+            if(m_hidApp.SetOutputReport_Interrupt(outputReport, (uint)outputReport.Length) == 0 &&
+                m_hidApp.GetInputReport_Interrupt(inputReport, (uint)inputReport.Length, 1, ref bytesRead) == 0 &&
+                inputReport[0] == ID_BLR && inputReport[1] == 2 && inputReport[2] == BLR_MCUErasePage)
             {
                 // get status from response packet
-                status = (BootloadStatus)outputReport[3];
+                status = (BootloadStatus)inputReport[3];
             }
 
             return status;
@@ -686,8 +683,8 @@ namespace EZRadioPro_Dongle
         protected BootloadStatus WriteBytes(byte[] data, ushort address)
         {
             BootloadStatus status = BootloadStatus.Fail;
-            byte[] inputReport = new byte[m_hidApp.GetOutputReportBufferLength()];
-            byte[] outputReport = new byte[m_hidApp.GetInputReportBufferLength()];
+            byte[] outputReport = new byte[m_hidApp.GetOutputReportBufferLength()];
+            byte[] inputReport = new byte[m_hidApp.GetInputReportBufferLength()];
             uint bytesRead = 0;
 
             // Requests of zero bytes or more than 50 bytes are never sent and return Fail. Byte 1
@@ -695,28 +692,28 @@ namespace EZRadioPro_Dongle
             if(data.Length <= 50 && data.Length > 0)
             {
                 // send request packet
-                inputReport[0] = ID_BL;
-                inputReport[1] = (byte)(3 + data.Length);
-                inputReport[2] = BL_WriteBytes;
-                inputReport[3] = (byte)(address & 0xFF);
-                inputReport[4] = (byte)(address >> 8);
+                outputReport[0] = ID_BL;
+                outputReport[1] = (byte)(3 + data.Length);
+                outputReport[2] = BL_WriteBytes;
+                outputReport[3] = (byte)(address & 0xFF);
+                outputReport[4] = (byte)(address >> 8);
                 for(int i=0; i<data.Length; i++)
                 {
-                    inputReport[5+i] = data[i];
+                    outputReport[5+i] = data[i];
                 }
 
-                if(m_hidApp.SetOutputReport_Interrupt(inputReport, (uint)inputReport.Length) == 0 &&
-                    m_hidApp.GetInputReport_Interrupt(outputReport, (uint)outputReport.Length, 1, ref bytesRead) == 0 &&
-                    outputReport[0] == ID_BLR && outputReport[1] == 4 && outputReport[2] == BLR_WriteBytes)
+                if(m_hidApp.SetOutputReport_Interrupt(outputReport, (uint)outputReport.Length) == 0 &&
+                    m_hidApp.GetInputReport_Interrupt(inputReport, (uint)inputReport.Length, 1, ref bytesRead) == 0 &&
+                    inputReport[0] == ID_BLR && inputReport[1] == 4 && inputReport[2] == BLR_WriteBytes)
                 {
-                    byte bootloadStatus = outputReport[3];
+                    byte bootloadStatus = inputReport[3];
                     status = (BootloadStatus)bootloadStatus;
 
                     // if the packet wrote successfully, check the crc
                     if(bootloadStatus == COMMAND_SUCCESS)
                     {
                         // verify crc against bytes written
-                        ushort crc = (ushort)(outputReport[4] + (outputReport[5]<<8));
+                        ushort crc = (ushort)(inputReport[4] + (inputReport[5]<<8));
                         if(Crc(data) != crc)
                         {
                             status = BootloadStatus.InvalidCrc;
@@ -732,23 +729,23 @@ namespace EZRadioPro_Dongle
         protected BootloadStatus WriteValidation()
         {
             BootloadStatus status = BootloadStatus.Fail;
-            byte[] inputReport = new byte[m_hidApp.GetOutputReportBufferLength()];
-            byte[] outputReport = new byte[m_hidApp.GetInputReportBufferLength()];
+            byte[] outputReport = new byte[m_hidApp.GetOutputReportBufferLength()];
+            byte[] inputReport = new byte[m_hidApp.GetInputReportBufferLength()];
             uint bytesRead = 0;
 
-            inputReport[0] = ID_BL;
-            inputReport[1] = 3;
-            inputReport[2] = BL_WriteValidation;
-            inputReport[3] = VALIDATION_SIGNATURE_LSB;
-            inputReport[4] = VALIDATION_SIGNATURE_MSB;
+            outputReport[0] = ID_BL;
+            outputReport[1] = 3;
+            outputReport[2] = BL_WriteValidation;
+            outputReport[3] = VALIDATION_SIGNATURE_LSB;
+            outputReport[4] = VALIDATION_SIGNATURE_MSB;
 
-            if(m_hidApp.SetOutputReport_Interrupt(inputReport, (uint)inputReport.Length) == 0 &&
-                m_hidApp.GetInputReport_Interrupt(outputReport, (uint)outputReport.Length, 1, ref bytesRead) == 0 &&
-                outputReport[0] == ID_BLR && outputReport[1] == 4 && outputReport[2] == BLR_WriteValidation &&
-                outputReport[4] == VALIDATION_SIGNATURE_LSB && outputReport[5] == VALIDATION_SIGNATURE_MSB)
+            if(m_hidApp.SetOutputReport_Interrupt(outputReport, (uint)outputReport.Length) == 0 &&
+                m_hidApp.GetInputReport_Interrupt(inputReport, (uint)inputReport.Length, 1, ref bytesRead) == 0 &&
+                inputReport[0] == ID_BLR && inputReport[1] == 4 && inputReport[2] == BLR_WriteValidation &&
+                inputReport[4] == VALIDATION_SIGNATURE_LSB && inputReport[5] == VALIDATION_SIGNATURE_MSB)
             {
                 // setup status
-                status = (BootloadStatus)outputReport[3];
+                status = (BootloadStatus)inputReport[3];
             }
 
             return status;
