@@ -116,9 +116,8 @@ namespace EZRadioPro_Dongle
         buffer[0] = ID_GET_SET_BL_MODE;
         if (GetFeatureReport_Control(buffer, (UInt32)buffer.Length) == 0)
         {
-          Byte modeByte = buffer[1];
           // Any nonzero byte counts as bootload mode, not just 0x01.
-          if (modeByte == 0x00)
+          if (buffer[1] == 0x00)
             mode = false;
           else
             mode = true;

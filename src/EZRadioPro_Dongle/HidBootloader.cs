@@ -325,7 +325,7 @@ namespace EZRadioPro_Dongle
                                         if(status == BootloadStatus.Success)
                                         {
                                             // put device back into application mode
-                                            bool bModeSet = m_hidApp.SetBootloadMode(false);
+                                            m_hidApp.SetBootloadMode(false);
                                         }
                                     }
                                 }

@@ -160,10 +160,9 @@ namespace Uart_Demo
         // An empty array skips the loop and returns fail.
         while (sent != uartData.Length)
         {
-          UInt32 packetSize = 0;
           // At most 62 payload bytes fit after the ID and count bytes. Example: 150 bytes go out
           // as 62, 62, 26.
-          packetSize = Math.Min((UInt32)uartData.Length - sent, (UInt32)62);
+          UInt32 packetSize = Math.Min((UInt32)uartData.Length - sent, 62);
           outputBuffer[0] = ID_UART_TX;
           outputBuffer[1] = (Byte)packetSize;
 
